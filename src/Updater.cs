@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -64,16 +65,17 @@ namespace Trophist {
         public static async Task<string> Download(Release release, Action<int> progress) {
             Directory.CreateDirectory(UpdateFolder);
             var zip = Path.Combine(UpdateFolder, "Trophist-" + release.VersionText + ".zip");
-            using var response = await Client.GetAsync(release.Url, HttpCompletionOption.ResponseHeadersRead);
+            // The download runs off the UI thread, and so does each call of progress.
+            using var response = await Client.GetAsync(release.Url, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
             var size = response.Content.Headers.ContentLength ?? 0;
-            using var input = await response.Content.ReadAsStreamAsync();
+            using var input = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
             using var output = File.Create(zip);
             var buffer = new byte[81920];
             long done = 0;
             int read, reported = -1;
-            while ((read = await input.ReadAsync(buffer, 0, buffer.Length)) > 0) {
-                await output.WriteAsync(buffer, 0, read);
+            while ((read = await input.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false)) > 0) {
+                await output.WriteAsync(buffer, 0, read).ConfigureAwait(false);
                 done += read;
                 // Many chunks give the same percentage, so each percentage is reported once.
                 var percent = size > 0 ? (int)(done * 100 / size) : 0;
@@ -115,9 +117,13 @@ namespace Trophist {
         /// its folder, and starts it again with --updated.
         /// </summary>
         public static void Apply(string folder, int processId) {
+            // The old program ends right after starting this one. Its end is polled, as Mono's
+            // WaitForExit returns at once for a process that it did not start; after 30 seconds
+            // the copy goes ahead all the same.
             try {
                 using var old = Process.GetProcessById(processId);
-                old.WaitForExit();
+                for (var waited = 0; waited < 300 && !old.HasExited; waited++)
+                    Thread.Sleep(100);
             } catch (ArgumentException) {
                 // The old program has ended already.
             }

@@ -32,13 +32,14 @@ namespace Trophist.Tests {
             Assert.Contains("\"ok\":true,\"current\":\"1.0.0\",\"latest\":\"1.1.0\",\"available\":true,\"notes\":\"Faster library\",\"date\":\"2026-12-01\"",
                 app.Expect("{\"type\":\"update-info\""));
             app.Send("{\"type\":\"update-download\"}");
-            app.Expect("{\"type\":\"update-progress\",\"pct\":");
             app.Expect("{\"type\":\"update-downloaded\",\"ok\":true,\"version\":\"1.1.0\"}");
             Assert.True(File.Exists(Path.Combine(app.Home, "data", "Trophist", "update", "Trophist-1.1.0.zip")));
             app.Send("{\"type\":\"update-restart\"}");
             // The program that starts again writes to the same output and reads the same input.
             Assert.Contains("\"updated\":true", app.Ready());
             Assert.True(File.Exists(Path.Combine(program, "web", "release.txt")));
+            // Mono may deliver the progress, marshalled to the UI thread, after the end.
+            Assert.Contains(app.Seen, line => line.StartsWith("{\"type\":\"update-progress\",\"pct\":"));
             app.Close();
         }
 
