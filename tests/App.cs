@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -76,8 +77,12 @@ namespace Trophist.Tests {
         }
 
         public void Dispose() {
-            if (!_Process.HasExited)
-                _Process.Kill();
+            // The program may end between the check and the kill, which then throws.
+            try {
+                if (!_Process.HasExited)
+                    _Process.Kill();
+            } catch (Exception ex) when (ex is Win32Exception or InvalidOperationException) {
+            }
             try {
                 Directory.Delete(Home, true);
             } catch (IOException) {
