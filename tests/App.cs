@@ -90,8 +90,8 @@ namespace Trophist.Tests {
         }
 
         /// <summary>A Steam folder with Spacewar (480), a library folder with Portal 2 (620), and the
-        /// registry that names them, signed in as the given account.</summary>
-        public static string WithSteam(string home, int user = 42) {
+        /// registry that names them, signed in as account 42.</summary>
+        public static string WithSteam(string home) {
             var steam = Path.Combine(home, "steam");
             WriteGame(steam, 480, "Spacewar");
             WriteGame(Path.Combine(home, "library"), 620, "Portal 2");
@@ -99,7 +99,7 @@ namespace Trophist.Tests {
                 "\"libraryfolders\"\n{\n\t\"1\"\n\t{\n\t\t\"path\"\t\t\"" + Path.Combine(home, "library") + "\"\n\t}\n}\n");
             var key = Directory.CreateDirectory(Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "valve", "steam")).FullName;
             File.WriteAllText(Path.Combine(key, "values.xml"), "<values><value name=\"SteamPath\" type=\"string\">" + steam + "</value></values>");
-            SignIn(home, user);
+            SignIn(home, 42);
             return home;
         }
 
