@@ -346,10 +346,10 @@ namespace Trophist {
                     }
                     break;
                 case "detail":
-                    var tongue = message.TryGetValue("language", out object rawLanguage) ? rawLanguage as string : null;
+                    var language = message.TryGetValue("language", out object rawLanguage) ? rawLanguage as string : null;
                     // The language goes onto the worker's command line, so anything but 2 to 20
                     // lowercase letters falls back to english.
-                    WriteDetail(appId, tongue != null && System.Text.RegularExpressions.Regex.IsMatch(tongue, "^[a-z]{2,20}$") ? tongue : "english");
+                    WriteDetail(appId, language != null && System.Text.RegularExpressions.Regex.IsMatch(language, "^[a-z]{2,20}$") ? language : "english");
                     break;
                 case "library-refresh":
                     RefreshLibrary(quiet: false);
