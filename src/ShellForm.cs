@@ -161,8 +161,8 @@ namespace Trophist {
             return error;
         }
 
-        /// <summary>Writes through per-file with a Windows replace. Atomically: the page re-reads the
-        /// file while it runs; in place its first bytes may be read while it's half written.</summary>
+        /// <summary>Writes the file through a temp file and a replace, so it changes in one step: the
+        /// page re-reads the file while it runs, and could read a file written in place half written.</summary>
         static void WriteAtomic(string path, string text) {
             // A unique temp name per call keeps two writers of the same target from sharing one
             // temp file.
@@ -815,15 +815,15 @@ namespace Trophist {
             // Asks for a dark frame; the result is not checked.
             var dark = 1;
             Native.DwmSetWindowAttribute(Handle, Native.DWMWA_USE_IMMERSIVE_DARK_MODE, ref dark, sizeof(int));
-            /// Force a style change so the frameless NC size takes effect
+            // A frame change is forced so the frameless non-client size set in WndProc takes effect.
             Native.SetWindowPos(Handle, IntPtr.Zero, 0, 0, 0, 0,
                 0x0001 | 0x0002 | 0x0004 | 0x0020); // SWP_NOSIZE|NOMOVE|NOZORDER|FRAMECHANGED
         }
 
         protected override void WndProc(ref Message m) {
-            /// Frameless: the whole client area is ours. At maximised the window extends past the
-            /// screen by the resize border, so inset the top by the non-client height, otherwise
-            /// our bar's close buttons sit off-screen.
+            // Frameless: the page fills the whole window. Maximised, the window extends past the
+            // screen by the resize border, so the top is inset by the non-client height; otherwise
+            // the page's own close buttons would sit off-screen.
             if (m.Msg == Native.WM_NCCALCSIZE && m.WParam != IntPtr.Zero) {
                 var before = Marshal.PtrToStructure<Native.NCCALCSIZE_PARAMS>(m.LParam);
                 base.WndProc(ref m);
