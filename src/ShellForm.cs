@@ -116,7 +116,7 @@ namespace Trophist {
                 "data.trophist.local", LiveFolder, CoreWebView2HostResourceAccessKind.Allow);
             WatchSteam(steamPath);
             if (firstStart) {
-                core.Navigate("https://app.trophist.local/launch.html");
+                core.Navigate("https://" + Host + "/launch.html");
                 // Errors are swallowed: the app page is shown either way and reads the error from
                 // the library-ready message.
                 try {
@@ -127,7 +127,7 @@ namespace Trophist {
                 // is dropped; the app page reads the new file itself when it loads.
                 _LibraryReadyMissed = null;
             }
-            core.Navigate("https://app.trophist.local/app.html#library");
+            core.Navigate("https://" + Host + "/app.html#library");
         }
 
         async Task<string> WriteLibrary(bool quick = false) {
